@@ -176,6 +176,15 @@ namespace L2.launcher
                 });
             }
 
+            /* Сверка хэшкода загруженного файла со списком, при несовпадении файл удаляется */
+            void CheckDownloaded(string path, string hashcode)
+            {
+                if (hashcode.Equals(CheckSum(path)))
+                    return;
+                File.Delete(path);
+                throw new InvalidDataException(path);
+            }
+
             /* Создаем Xml документ в котором содержится имя и хэш файла для проверки */
             using (var webClient = new WebClient())
             {
@@ -225,6 +234,7 @@ namespace L2.launcher
                         {
                             Console.WriteLine($"Проверка: {_path} - Bad!\nКачаем: {_url}");
                             await Download(_url, _path, tkn);
+                            CheckDownloaded(_path, _hashcode);
                         }
                         else
                             Console.WriteLine($"Проверка: {_path} - Ok!");
@@ -234,6 +244,7 @@ namespace L2.launcher
                         Console.WriteLine($"Качаем! -> {_url}");
                         Directory.CreateDirectory(game_folder + _file.Substring(0, _file.LastIndexOf('\\')));
                         await Download(_url, _path, tkn);
+                        CheckDownloaded(_path, _hashcode);
                     }
                 }
             }
@@ -362,12 +373,15 @@ namespace L2.launcher
                     finally
                     {
                         SetInterface(true);
+                        Upd_btn.IsEnabled = true;
                     }
                 }
                 else
                 {
                     cts?.Cancel();
                     SetInterface(true);
+                    /* Новая операция - только после завершения отменённой */
+                    Upd_btn.IsEnabled = false;
                 }
             }
             else
