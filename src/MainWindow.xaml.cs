@@ -487,9 +487,9 @@ namespace L2.launcher
     }
 
     /// <summary>
-    /// Сallback WaitForLoadingComplete
+    /// Callback WaitForLoadingComplete
     /// </summary>
-    static class WVExtesions
+    static class WebClientExtensions
     {
         public static Task WaitForLoadingComplete(this WebClient client, Uri Uri, string filename)
         {

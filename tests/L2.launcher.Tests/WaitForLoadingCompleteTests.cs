@@ -10,7 +10,7 @@ using Xunit;
 namespace L2.launcher.Tests
 {
     /// <summary>
-    /// WVExtesions.WaitForLoadingComplete: на нём стоят проверка файлов, загрузка клиента и отмена
+    /// WebClientExtensions.WaitForLoadingComplete: на нём стоят проверка файлов, загрузка клиента и отмена
     /// </summary>
     public class WaitForLoadingCompleteTests : IDisposable
     {
