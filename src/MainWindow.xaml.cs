@@ -355,12 +355,12 @@ namespace L2.launcher
                         /* Обработка завершения загрузки */
                         SetInterface(true);
                     }
-                    catch (Exception ex) when (ex is OperationCanceledException)
+                    catch (OperationCanceledException ex)
                     {
                         Console.WriteLine("[INFO] " + ex.Message);
                         System.Windows.Forms.MessageBox.Show(GetString("INF_operation_canceled"));
                     }
-                    catch (Exception ex) when (ex is ArgumentOutOfRangeException)
+                    catch (ArgumentOutOfRangeException)
                     {
                         System.Windows.Forms.MessageBox.Show(GetString("ERR_url_not_found"));
                         SetInterface(true);
