@@ -321,7 +321,7 @@ namespace L2.launcher
             int option = Check_options.SelectedIndex;
 
             /* Настройка интерфейса пи загрузки данных */
-            Action<bool> SetInterface = new Action<bool>((state) => {
+            Action<bool> SetInterface = (state) => {
                 Upd_btn.SetResourceReference(ContentControl.ContentProperty, state ? option == (int)CHECK_OPTIONS.UPDATE ? "BTN_check_files" : "BTN_download" : "BTN_cancel");
                 is_update = !state;
                 Game_folder_btn.IsEnabled = state;
@@ -329,7 +329,7 @@ namespace L2.launcher
                 if (state)
                     Check_files.Content = "\\";
                 Total_progress.Value = 0;
-            });
+            };
 
             /* Проверка папки с игрой */
             if (!Properties.Settings.Default.game_folder.Equals(string.Empty))
